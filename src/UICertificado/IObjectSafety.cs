@@ -1,0 +1,32 @@
+using System;
+using System.Windows.Forms;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+namespace DraviTro.MP.FirmaDigital.IE
+{
+    [ComImport]
+    [Guid("4FF6C7D5-AD37-48E0-98F4-1C678BD10DA6")]
+    [InterfaceType(ComInterfaceType.InterfaceIsDual)]
+    public interface IObjectSafety
+    {
+        [MethodImpl(MethodImplOptions.PreserveSig)]
+        long GetInterfaceSafetyOptions(ref Guid iid,
+            out int pdwSupportedOptions, out int pdwEnabledOptions);
+        
+        [MethodImpl(MethodImplOptions.PreserveSig)]
+        long SetInterfaceSafetyOptions(ref Guid iid,
+            int dwOptionSetMask, int dwEnabledOptions);
+        
+    }
+
+    [Serializable]
+    [ComVisible(true)]
+    public enum ObjectSafetyOptions
+    {
+        INTERFACESAFE_FOR_UNTRUSTED_CALLER = 0x00000001,
+        INTERFACESAFE_FOR_UNTRUSTED_DATA = 0x00000002,
+        INTERFACE_USES_DISPEX = 0x00000004,
+        INTERFACE_USES_SECURITY_MANAGER = 0x00000008
+    }
+}
