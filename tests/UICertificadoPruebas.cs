@@ -46,16 +46,18 @@ namespace DraviTro.MP.FirmaDigital.IE.Pruebas
                     respuestas[siguiente++](ventana);
                 }
             };
+            string resultado;
             Application.Idle += alEsperar;
             try
             {
-                return llamada();
+                resultado = llamada();
             }
             finally
             {
                 Application.Idle -= alEsperar;
-                Assert.Equal(respuestas.Length, siguiente);
             }
+            Assert.Equal(respuestas.Length, siguiente);
+            return resultado;
         }
 
         static void Aceptar(Form selector)
@@ -69,7 +71,7 @@ namespace DraviTro.MP.FirmaDigital.IE.Pruebas
             ventana.Close();
         }
 
-        static XmlElement VerificaFirma(string xmlFirmado, string referencia)
+        static void VerificaFirma(string xmlFirmado, string referencia)
         {
             XmlDocument doc = new XmlDocument();
             doc.PreserveWhitespace = true;
@@ -81,7 +83,6 @@ namespace DraviTro.MP.FirmaDigital.IE.Pruebas
             Assert.True(sXml.CheckSignature());
             X509Certificate2 certificado = new X509Certificate2(Convert.FromBase64String(firma.GetElementsByTagName("X509Certificate")[0].InnerText));
             Assert.Equal(new X509Certificate2(archivoPfx, "prueba").Thumbprint, certificado.Thumbprint);
-            return firma;
         }
 
         [Fact]
