@@ -151,6 +151,8 @@ namespace DraviTro.MP.FirmaDigital.IE.Pruebas
         [Fact]
         public void EsSeguroParaScripting()
         {
+            // Internet Explorer pide la interfaz por su IID estándar
+            Assert.Equal(new Guid("CB5BDC81-93C1-11CF-8F20-00805F2CD064"), typeof(IObjectSafety).GUID);
             IObjectSafety seguridad = new UICertificado();
             Guid iid = Guid.Empty;
             int soportadas;

@@ -6,8 +6,8 @@ using System.Runtime.InteropServices;
 namespace DraviTro.MP.FirmaDigital.IE
 {
     [ComImport]
-    [Guid("4FF6C7D5-AD37-48E0-98F4-1C678BD10DA6")]
-    [InterfaceType(ComInterfaceType.InterfaceIsDual)]
+    [Guid("CB5BDC81-93C1-11CF-8F20-00805F2CD064")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     public interface IObjectSafety
     {
         [MethodImpl(MethodImplOptions.PreserveSig)]
