@@ -28,6 +28,7 @@ namespace DraviTro.MP.FirmaDigital.IE
             {
                 doc = new XmlDocument();
                 doc.PreserveWhitespace = true;
+                doc.XmlResolver = null;
                 doc.LoadXml(xmlString);
 
                 // Crear un objeto Signed XML

@@ -61,6 +61,7 @@ namespace DraviTro.MP.FirmaDigital.IE
             string refUri = "";
 
             XmlDocument doc = new XmlDocument();
+            doc.XmlResolver = null;
             doc.LoadXml(xmlFirmar);
 
             try
