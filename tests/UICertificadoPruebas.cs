@@ -127,6 +127,14 @@ namespace DraviTro.MP.FirmaDigital.IE.Pruebas
         }
 
         [Fact]
+        public void ReferenciaInexistenteAvisaYNoDevuelveElXmlSinFirmar()
+        {
+            UICertificado control = new UICertificado();
+            Assert.Equal("", Contestar(() => control.FirmaXML("<DTE ID=\"F1\"/>", "#F2"), Aceptar, Cerrar));
+            Assert.NotEqual("", control.LogError);
+        }
+
+        [Fact]
         public void RegistroCreaYBorraControlYCodeBase()
         {
             Registry.ClassesRoot.CreateSubKey(ClaveControl + @"\InprocServer32").Close();

@@ -73,7 +73,7 @@ namespace DraviTro.MP.FirmaDigital.IE
                 exception = e;
             }
 
-            return doc.OuterXml;
+            return exception == null ? doc.OuterXml : "";
         }
     }
 }
