@@ -12,14 +12,14 @@ namespace DraviTro.MP.FirmaDigital.IE
         {
 
             XmlDocument doc = null;
-            SignedXml sXml = new SignedXml();
-            Signature sig = new Signature();
-            Reference uri = new Reference();
+            SignedXml sXml = null;
+            Signature sig = null;
+            Reference uri = null;
             XmlElement xel = null;
-            KeyInfo signKeyInfo = new KeyInfo();
-            KeyInfoX509Data cinfox509 = new KeyInfoX509Data();
-            RSAKeyValue key = new RSAKeyValue();
-            RSACryptoServiceProvider rsaKey = new RSACryptoServiceProvider();
+            KeyInfo signKeyInfo = null;
+            KeyInfoX509Data cinfox509 = null;
+            RSAKeyValue key = null;
+            RSACryptoServiceProvider rsaKey = null;
 
             error = "";
             exception = null;

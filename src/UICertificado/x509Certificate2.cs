@@ -13,8 +13,8 @@ namespace DraviTro.MP.FirmaDigital.IE
             try
             {
                 X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-                X509Certificate2Collection fcollection = new X509Certificate2Collection();
-                X509Certificate2Collection scollection = new X509Certificate2Collection();
+                X509Certificate2Collection fcollection = null;
+                X509Certificate2Collection scollection = null;
 
                 store.Open(OpenFlags.ReadOnly);
                 fcollection = store.Certificates;
